@@ -165,7 +165,7 @@ namespace LibRebirth.Tests
             AddCat("02", ("c.txt", "c"));
             _Util.SetRootDir(_Root);
             int polls = 0;
-            _Util.ExtractAll(Out(""), () => ++polls > 0);
+            _Util.ExtractAll(Out(""), () => { polls++; return true; });
 
             Assert.Equal(1, polls);
             Assert.Single(Directory.GetFiles(Out(""), "*", SearchOption.AllDirectories));
