@@ -154,7 +154,7 @@ namespace LibRebirth
             {
                 throw new Exception("Dat file " + destDatFile + " does not exist");
             }
-            FileStream fs = File.Open(destDatFile, FileMode.Open);
+            FileStream fs = File.OpenRead(destDatFile);
 
             fs.Seek(item.ByteOffset, SeekOrigin.Begin);
             byte[] buffer = new byte[item.Size];
@@ -197,7 +197,7 @@ namespace LibRebirth
                 List<CatEntry> catEntries = GetFilesInCat(catFile);
                 
                 // The .dat is opened once per cat file and read by seeking to each entry's offset.
-                FileStream datStream = File.Open(Path.ChangeExtension(catFile, ".dat"), FileMode.Open);
+                FileStream datStream = File.OpenRead(Path.ChangeExtension(catFile, ".dat"));
 
                 foreach (CatEntry entry in catEntries)
                 {

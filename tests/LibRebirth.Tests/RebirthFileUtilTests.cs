@@ -111,6 +111,8 @@ namespace LibRebirth.Tests
             AddCat("01", ("a.txt", "first cat"));
             string cat = AddCat("02", ("b.txt", "skipped"), ("c.txt", "wanted"), ("d.txt", "after"));
             _Util.SetRootDir(_Root);
+            // The game holds the .dat open for reading; export only reads it.
+            using FileStream held = File.OpenRead(Path.ChangeExtension(cat, ".dat"));
             _Util.ExportAsset(_Util.GetFilesInCat(cat)[1], Path.Combine(_Root, "c.txt"));
             Assert.Equal("wanted", File.ReadAllText(Path.Combine(_Root, "c.txt")));
         }
@@ -139,8 +141,9 @@ namespace LibRebirth.Tests
         public void ExtractAll_WritesEveryEntryOfEveryCat()
         {
             AddCat("01", ("a.txt", "alpha"), ("sub/dir/b.txt", "beta"));
-            AddCat("02", ("c d.txt", "gamma"));
+            string cat = AddCat("02", ("c d.txt", "gamma"));
             _Util.SetRootDir(_Root);
+            using FileStream held = File.OpenRead(Path.ChangeExtension(cat, ".dat"));
             _Util.ExtractAll(Out("nested"), () => false);
 
             Assert.Equal("alpha", File.ReadAllText(Out("nested/a.txt")));
