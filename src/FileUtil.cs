@@ -165,7 +165,7 @@ namespace LibRebirth
             // nothing.
             if (!File.Exists(destFilename))
             {
-                FileStream nFs = File.Open(destFilename, FileMode.Create);
+                using FileStream nFs = File.Open(destFilename, FileMode.Create);
                 nFs.Write(buffer, 0, item.Size);
                 nFs.Close();
             }
@@ -197,7 +197,7 @@ namespace LibRebirth
                 List<CatEntry> catEntries = GetFilesInCat(catFile);
                 
                 // The .dat is opened once per cat file and read by seeking to each entry's offset.
-                FileStream datStream = File.OpenRead(Path.ChangeExtension(catFile, ".dat"));
+                using FileStream datStream = File.OpenRead(Path.ChangeExtension(catFile, ".dat"));
 
                 foreach (CatEntry entry in catEntries)
                 {
@@ -218,7 +218,7 @@ namespace LibRebirth
                     datStream.Seek(entry.ByteOffset, SeekOrigin.Begin);
                     datStream.Read(resource, 0, entry.Size);
                     // FileMode.Create overwrites existing files, unlike ExportAsset.
-                    FileStream fWrite = File.Open(fullPath, FileMode.Create);
+                    using FileStream fWrite = File.Open(fullPath, FileMode.Create);
                     fWrite.Write(resource, 0, entry.Size);
                     fWrite.Close();
 
