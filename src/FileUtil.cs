@@ -149,12 +149,12 @@ namespace LibRebirth
         {
             // There is no CheckRootDir here. With no root set, the path is resolved relative to
             // the working directory.
-            string destDatFile = Path.Combine(_RootDir, item.OwningCat + ".dat");
-            if (!File.Exists(destDatFile))
+            string datFile = Path.Combine(_RootDir, item.OwningCat + ".dat");
+            if (!File.Exists(datFile))
             {
-                throw new Exception("Dat file " + destDatFile + " does not exist");
+                throw new Exception("Dat file " + datFile + " does not exist");
             }
-            FileStream fs = File.OpenRead(destDatFile);
+            FileStream fs = File.OpenRead(datFile);
 
             fs.Seek(item.ByteOffset, SeekOrigin.Begin);
             byte[] buffer = new byte[item.Size];
